@@ -402,8 +402,8 @@ namespace JALNOTIA.XmlFileSplitter
         /// </summary>
         private static string GetFileName(string outDir, string baseFileName, int sequence)
         {
-            return string.Format(@"{0}\{1}.{2:000}.xml", outDir, baseFileName,
-                sequence);
+            return Path.Combine(outDir, string.Format("{0}.{1:000}.xml", baseFileName,
+                sequence));
         }
 
         private static void ShowTagNotFoundError(String tag, Report report)

@@ -90,12 +90,12 @@ namespace JALNOTIA.XmlFileSplitter
 				{
 					// Folder runs name the log by timestamp, e.g. 20240101120000.log; single-file
 					// runs use app_<name>.log.
-					File.WriteAllText(String.Format(@"{0}\{1:yyyyMMddHHmmss}.log", _logFolder, DateTime.Now), _log.ToString());
+					File.WriteAllText(Path.Combine(_logFolder, String.Format("{0:yyyyMMddHHmmss}.log", DateTime.Now)), _log.ToString());
 				}
 				else
 				{
-					File.WriteAllText(_logFolder + @"\app_" +
-						   new FileInfo(configuration.XmlFile).Name.ToLower().Replace(".xml", "") + ".log",
+					File.WriteAllText(Path.Combine(_logFolder, "app_" +
+						   new FileInfo(configuration.XmlFile).Name.ToLower().Replace(".xml", "") + ".log"),
 						   _log.ToString());
 				}
 			}
@@ -211,12 +211,12 @@ namespace JALNOTIA.XmlFileSplitter
 				}
 				if (configuration.XmlFile == null)
 				{
-					File.WriteAllText(String.Format(@"{0}\{1:yyyyMMddHHmmss}.error", _logFolder, DateTime.Now), builder.ToString());
+					File.WriteAllText(Path.Combine(_logFolder, String.Format("{0:yyyyMMddHHmmss}.error", DateTime.Now)), builder.ToString());
 				}
 				else
 				{
-					File.WriteAllText(_logFolder + @"\error_" +
-									   new FileInfo(configuration.XmlFile).Name.ToLower().Replace(".xml", "") + ".error",
+					File.WriteAllText(Path.Combine(_logFolder, "error_" +
+									   new FileInfo(configuration.XmlFile).Name.ToLower().Replace(".xml", "") + ".error"),
 									   builder.ToString());
 					// Checked because the file may already be deleted or renamed to .split or
 					// .error, and a second rename would throw.
