@@ -150,7 +150,7 @@ namespace JALNOTIA.XmlFileSplitter
 			Console.WriteLine(Extensions.CenterString("Xml file: " + configuration.XmlFile, Consolewidth));
 			Console.WriteLine(Extensions.CenterString("Split tag: " + configuration.SplitTag, Consolewidth));
 			Console.WriteLine(
-				Extensions.CenterString(string.Format("Clean tags: {0}", configuration.CleanTags), Consolewidth));
+				Extensions.CenterString(string.Format("Clean tags: {0}", configuration.CleanTags == null ? "" : string.Join(", ", configuration.CleanTags)), Consolewidth));
 			Console.WriteLine(
 				Extensions.CenterString(string.Format("Block size: {0}", configuration.BlockSize), Consolewidth));
 			Console.WriteLine(Extensions.CenterString(version, Consolewidth));

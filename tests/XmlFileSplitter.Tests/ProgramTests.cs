@@ -129,6 +129,21 @@ namespace JALNOTIA.XmlFileSplitter.Tests
 		}
 
 		[Fact]
+		public void ShowsTheRunOnTheConsole()
+		{
+			var folder = NewFolder();
+			File.WriteAllText(Path.Combine(folder, "books.xml"), Books(12));
+
+			var output = Run(Built, folder, "xmlfile=books.xml", "splittag=book", "blocksize=10", "showoutput");
+
+			Assert.Contains("Split tag: book", output);
+			Assert.Contains("Clean tags: ", output);
+			Assert.Contains("Saving file: books.001.xml", output);
+			Assert.Contains("Press any key to close this window.", output);
+			Assert.Equal(2, Records(Path.Combine(folder, "books.002.xml")));
+		}
+
+		[Fact]
 		public void ArgumentsOverrideTheConfigFile()
 		{
 			var program = NewFolder();
