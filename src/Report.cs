@@ -42,7 +42,7 @@ namespace JALNOTIA.XmlFileSplitter
 			_log.AppendLine(String.Format("\r\nVersion: {0} ({1} - {2})", Assembly.GetExecutingAssembly().GetName().Version,
 				assemblyBuilt.ToShortDateString(), assemblyBuilt.ToShortTimeString()));
 			_log.Append(configuration.Log());
-			if (configuration.XmlFile != null)
+			if (!string.IsNullOrEmpty(configuration.XmlFile))
 			{
 				_log.AppendLine(string.Format("{0:HH:mm:ss} - Start splitting file {1}", DateTime.Now, new FileInfo(configuration.XmlFile).Name));
 			}
@@ -86,7 +86,7 @@ namespace JALNOTIA.XmlFileSplitter
 					// With no log folder, files go to the current directory.
 					_logFolder = ".";
 				}
-				if (configuration.XmlFile == null)
+				if (string.IsNullOrEmpty(configuration.XmlFile))
 				{
 					// Folder runs name the log by timestamp, e.g. 20240101120000.log; single-file
 					// runs use app_<name>.log.
@@ -192,7 +192,7 @@ namespace JALNOTIA.XmlFileSplitter
 				{
 					Console.WriteLine();
 					Console.WriteLine("There were errors, please look at {0}\\{1}", _logFolder,
-						configuration.XmlFile == null
+						string.IsNullOrEmpty(configuration.XmlFile)
 							? "*.error"
 							: "error_" + new FileInfo(configuration.XmlFile).Name.ToLower().Replace(".xml", "") + ".error");
 					Console.WriteLine();
@@ -209,7 +209,7 @@ namespace JALNOTIA.XmlFileSplitter
 				{
 					builder.AppendLine(error);
 				}
-				if (configuration.XmlFile == null)
+				if (string.IsNullOrEmpty(configuration.XmlFile))
 				{
 					File.WriteAllText(Path.Combine(_logFolder, String.Format("{0:yyyyMMddHHmmss}.error", DateTime.Now)), builder.ToString());
 				}

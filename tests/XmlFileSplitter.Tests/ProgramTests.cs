@@ -165,6 +165,7 @@ namespace JALNOTIA.XmlFileSplitter.Tests
 		[InlineData("xmlfile=books.xml", "blocksize=5", "error_books.error", "The block size (5) can not be less than 10.")]
 		[InlineData("xmlfile=books.xml", "blocksize=ten", "error_books.error", "The block size parameter must be an integer value.")]
 		[InlineData("xmlfile=missing.xml", "blocksize=10", "error_missing.error", "The XML File does not exist.")]
+		[InlineData("xmlfile=", "blocksize=10", "*.error", "The XML file/folder cannot be empty.")]
 		public void ReportsWrongParameters(string xmlFile, string blockSize, string errorFile, string message)
 		{
 			var folder = NewFolder();
