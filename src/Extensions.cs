@@ -166,9 +166,10 @@ namespace JALNOTIA.XmlFileSplitter
 
 		public static string GetWrongNameSpace(this string line)
 		{
-			// Takes the text before the first ':' or '_' with '<' removed. For "<x:abstract>" this
-			// gives "x". The '|' inside the brackets also counts as a separator.
-			var wrongNamespace = Regex.Matches(line, @"^.*?(?=[_|:])");
+			// Takes the text of the trimmed line before the first ':' or '_' with '<' removed, so
+			// indentation is not part of it. For "  <x:abstract>" this gives "x". The '|' inside
+			// the brackets also counts as a separator.
+			var wrongNamespace = Regex.Matches(line.Trim(), @"^.*?(?=[_|:])");
 			if (wrongNamespace.Count != 0) 
 			{
 				return wrongNamespace[0].ToString().Replace("<", "");

@@ -107,6 +107,27 @@ namespace JALNOTIA.XmlFileSplitter.Tests
 		}
 
 		[Theory]
+		[InlineData("deposit.xml")]
+		[InlineData("deposit.001.xml", "splittag=journal_article", "blocksize=10")]
+		public void FixesCrossrefNamespaces(string result, params string[] split)
+		{
+			var folder = NewFolder();
+			var article = "<journal_article>\n<ns0:abstract xmlns:ns0=\"http://www.ncbi.nlm.nih.gov/JATS1\">\n<ns0:p>Text</ns0:p>\n</ns0:abstract>\n"
+				+ "<ns1:program xmlns:ns1=\"http://www.crossref.org/fundref.xsd\" name=\"fundref\">\n<ns1:assertion name=\"funder_name\">Funder</ns1:assertion>\n</ns1:program>\n</journal_article>\n";
+			File.WriteAllText(Path.Combine(folder, "deposit.xml"), "<doi_batch xmlns:jats=\"http://www.ncbi.nlm.nih.gov/JATS1\" xmlns:fr=\"http://www.crossref.org/fundref.xsd\">\n<journal>\n"
+				+ article + article + "</journal>\n</doi_batch>\n");
+
+			Run(Built, folder, new[] { "xmlfile=deposit.xml", "fix_crossref_namespaces=true" }.Concat(split).ToArray());
+
+			var fixedText = File.ReadAllText(Path.Combine(folder, result));
+			Assert.Equal(2, XDocument.Parse(fixedText).Descendants(XName.Get("abstract", "http://www.ncbi.nlm.nih.gov/JATS1")).Count());
+			Assert.Contains("<jats:abstract>", fixedText);
+			Assert.Contains("<fr:program name=\"fundref\">", fixedText);
+			Assert.DoesNotContain("ns0", fixedText);
+			Assert.DoesNotContain("ns1", fixedText);
+		}
+
+		[Theory]
 		[InlineData(false)]
 		[InlineData(true)]
 		public void SplitsEveryFileOfAFolder(bool recursive)
