@@ -168,7 +168,7 @@ namespace JALNOTIA.XmlFileSplitter.Tests
 		public void ArgumentsOverrideTheConfigFile()
 		{
 			var program = NewFolder();
-			foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll").Concat(Directory.GetFiles(AppContext.BaseDirectory, "XmlFileSplitter.*.json")))
+			foreach (var file in Directory.GetFiles(Built, "*.dll").Concat(Directory.GetFiles(Built, "XmlFileSplitter.*.json")))
 			{
 				File.Copy(file, Path.Combine(program, Path.GetFileName(file)));
 			}
