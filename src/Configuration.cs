@@ -322,9 +322,9 @@ namespace JALNOTIA.XmlFileSplitter
 				{
 					Errors.AppendLine("The block size parameter must be an integer value.");
 				}
-				// Negative values other than -1 pass this check; for example -5 is neither -1 nor
-				// in the range 0 to 9.
-				if (BlockSize > -1 && BlockSize < MinBlockSize)
+				// -1 is reported above; any other value below MinBlockSize, negative ones too, is
+				// too small.
+				if (BlockSize != -1 && BlockSize < MinBlockSize)
 				{
 					Errors.AppendLine(string.Format("The block size ({0}) can not be less than {1}.",
 						BlockSize, MinBlockSize));

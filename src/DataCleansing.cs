@@ -124,7 +124,7 @@ namespace JALNOTIA.XmlFileSplitter
 						var countBegins = 0;
 						// countBegins tracks nested openings of the same tag, so only the matching
 						// end tag finishes the join. More than 30 openings throws an exception.
-						while (i < source.Count)
+						while (i < source.Count - 1)
 						{
 							i++;
 							var nextLine = source[i];
@@ -207,7 +207,7 @@ namespace JALNOTIA.XmlFileSplitter
 					}
 					else
 					{
-						sb.Append(line.RemoveHtml());
+						sb.AppendLine(line.RemoveHtml());
 						// i advances inside this loop; the i++ after it then moves past the line
 						// that closed the CDATA.
 						for (i++; i < source.Count; i++)
@@ -279,14 +279,14 @@ namespace JALNOTIA.XmlFileSplitter
 						return result;
 					}
 					// Every tag name on the line, whether opening or closing, gets the correct
-					// prefix. The '/' is stripped so that "<p>" and "</p>" give the same name
-					// once.
+					// prefix; the same word in text or attributes keeps its form. The '/' is
+					// stripped so that "<p>" and "</p>" give the same name once.
 					var matches = Regex.Matches(source[i], @"(?<=<).*?(?=\s|>)");
 					var m2 = source[i];
 					foreach (var match in matches.OfType<Match>().Select(m => m.Value.Replace("/", "")).Distinct())
 					{
 						var tag = match.Replace("<", "").Replace(">", "").Replace("/", "");
-						m2 = m2.Replace(tag.Replace("<", ""), correctNamespace + ":" + tag);
+						m2 = Regex.Replace(m2, @"(?<=</?)" + Regex.Escape(tag) + @"(?=[\s/>])", correctNamespace + ":" + tag);
 					}
 					result.Add(m2);
 				}
@@ -354,6 +354,8 @@ namespace JALNOTIA.XmlFileSplitter
 				}
 				else if (line.EndsWith(endTag) && !line.StartsWith(endTag) && !line.StartsWith(startTag))
 				{
+					orderedContent.AddRange(tmpContent);
+					orderedContent.AddRange(tmpEndContent);
 					orderedContent.Add(source[i]);
 					return orderedContent;
 				}

@@ -67,8 +67,8 @@ namespace JALNOTIA.XmlFileSplitter
 		}
 		/// <summary>
 		/// Returns the complete start tag, including attributes, beginning at tag. Returns empty if
-		/// tag is not found, is followed by a character other than space or '&gt;', or is
-		/// self-closing.
+		/// tag is not found, is followed by a character other than space or '&gt;', is self-closing,
+		/// or does not close on this line.
 		/// </summary>
 		public static string OutputTag(this string tag, string line)
 		{
@@ -80,13 +80,13 @@ namespace JALNOTIA.XmlFileSplitter
 			index += tag.Length;
 			var sb = new StringBuilder();
 			sb.Append(tag);
-			if (line[index] != ' ' && line[index] != '>')
+			if (index >= line.Length || line[index] != ' ' && line[index] != '>')
 			{
 				return string.Empty;
 			}
 			while (line[index] != '>')
 			{
-				if (line[index] == '/' && line[index + 1] == '>')
+				if (index + 1 >= line.Length || line[index] == '/' && line[index + 1] == '>')
 				{
 					return string.Empty;
 				}

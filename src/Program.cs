@@ -178,7 +178,7 @@ namespace JALNOTIA.XmlFileSplitter
         /// <summary>
         /// Line-based split: assumes each record start tag, end tag and header element sits on its
         /// own line. Returns false when the record tag is not found in the first 100 header lines
-        /// or the last block fails to parse.
+        /// or a block fails to parse.
         /// </summary>
         private static bool SplitFile(string file, string recordTag, int blockSize, Configuration configuration, ref Report report)
         {
@@ -253,11 +253,16 @@ namespace JALNOTIA.XmlFileSplitter
                             // with no whitespace the whole line is used, so "<Root>" becomes
                             // "</Root>".
                             var m = Regex.Match(line, @"^.*?(?=\s)");
-                            if (!line.Contains("</"))
+                            if (!line.Contains("</") && !line.EndsWith("/>"))
                             {
                                 // Footer tags are collected in opening order and reversed in
                                 // SaveFile so they close innermost first.
                                 footer.Add(m.Length > 0 ? m.ToString().Replace("<", "</") + ">" : line.Replace("<", "</"));
+                            }
+                            else if (line.StartsWith("</"))
+                            {
+                                // A header element closed on a later line needs no footer tag.
+                                footer.Remove(line);
                             }
                         }
                         headerCounter++;
@@ -296,6 +301,7 @@ namespace JALNOTIA.XmlFileSplitter
                             if (!string.IsNullOrEmpty(errorMessage))
                             {
                                 report.Errors.Add(errorMessage);
+                                return false;
                             }
                             // Back to 0, so the next record line starts a new block and a new file
                             // number.
@@ -386,8 +392,8 @@ namespace JALNOTIA.XmlFileSplitter
                 Console.WriteLine("Saving file: {0}", string.Format("{0}.{1:000}.xml", baseFileName,
                     sequence));
             }
-            // Writes with the encoding detected from the source reader so output bytes match the
-            // input encoding.
+            // Writes with the reader's encoding as taken before its first read, UTF-8, which matches
+            // the utf-8 declaration that ToStringWithDeclaration writes.
             using (var outputFile = new StreamWriter(spFileName, false, encoding))
             {
                 outputFile.Write(xmlContent);

@@ -74,7 +74,7 @@ namespace JALNOTIA.XmlFileSplitter.Tests
 		{
 			var folder = NewFolder();
 			Directory.CreateDirectory(Path.Combine(folder, "in"));
-			File.WriteAllText(Path.Combine(folder, "in", "books.xml"), Books(23));
+			File.WriteAllText(Path.Combine(folder, "in", "books.xml"), Books(23).Replace("</source>\n", "</source>\n  <meta name=\"m\"/>\n  <head>\n    <name>H</name>\n  </head>\n"));
 
 			Run(Built, folder, "xmlfile=in/books.xml", "splittag=book", "blocksize=10");
 
@@ -90,7 +90,8 @@ namespace JALNOTIA.XmlFileSplitter.Tests
 		{
 			var folder = NewFolder();
 			var original = "<root xmlns:x=\"http://example.org/x\">\n  <item>\n    <x:title>Hello <b>bold</b> world</x:title>\n"
-				+ "    <desc><![CDATA[Some <i>cdata</i> text]]></desc>\n    <mixed>\n      <mixed>inner</mixed>\n      plain text\n    </mixed>\n  </item>\n</root>\n";
+				+ "    <desc><![CDATA[Some <i>cdata</i> text]]></desc>\n    <note><![CDATA[first\nsecond]]></note>\n    <mixed>\n      <mixed>inner</mixed>\n      plain text\n    </mixed>\n"
+				+ "    <mixed>\n      <mixed>child</mixed>\n      text</mixed>\n  </item>\n</root>\n";
 			File.WriteAllText(Path.Combine(folder, "data.xml"), original);
 
 			Run(Built, folder, "xmlfile=data.xml", "clean_cdata=true", "cleantags=x:title", "remove_namespaces=true", "ordermixedvalues=mixed", "include_xml_prolog=true");
@@ -101,8 +102,10 @@ namespace JALNOTIA.XmlFileSplitter.Tests
 			Assert.Empty(item.Document.Root.Attributes());
 			Assert.Equal("<x_title>Hello bold world</x_title>", item.Element("x_title").ToString());
 			Assert.Equal("<desc>Some cdata text</desc>", item.Element("desc").ToString());
+			Assert.Equal("first\nsecond", (string)item.Element("note"));
 			Assert.Equal("plain text", ((XText)item.Element("mixed").FirstNode).Value.Trim());
 			Assert.Equal("inner", (string)item.Element("mixed").Element("mixed"));
+			Assert.Equal("child", (string)item.Elements("mixed").Last().Element("mixed"));
 			Assert.Equal(original, File.ReadAllText(Path.Combine(folder, "data.xml.split")));
 		}
 
@@ -113,7 +116,8 @@ namespace JALNOTIA.XmlFileSplitter.Tests
 		{
 			var folder = NewFolder();
 			var article = "<journal_article>\n<ns0:abstract xmlns:ns0=\"http://www.ncbi.nlm.nih.gov/JATS1\">\n<ns0:p>Text</ns0:p>\n</ns0:abstract>\n"
-				+ "<ns1:program xmlns:ns1=\"http://www.crossref.org/fundref.xsd\" name=\"fundref\">\n<ns1:assertion name=\"funder_name\">Funder</ns1:assertion>\n</ns1:program>\n</journal_article>\n";
+				+ "<ns1:program xmlns:ns1=\"http://www.crossref.org/fundref.xsd\" name=\"fundref\">\n<ns1:assertion name=\"funder_name\">Funder</ns1:assertion>\n</ns1:program>\n"
+				+ "<program xmlns=\"http://www.crossref.org/fundref.xsd\" name=\"fundref\">\n<assertion name=\"funder_name\">The assertion fund</assertion>\n</program>\n</journal_article>\n";
 			File.WriteAllText(Path.Combine(folder, "deposit.xml"), "<doi_batch xmlns:jats=\"http://www.ncbi.nlm.nih.gov/JATS1\" xmlns:fr=\"http://www.crossref.org/fundref.xsd\">\n<journal>\n"
 				+ article + article + "</journal>\n</doi_batch>\n");
 
@@ -125,6 +129,7 @@ namespace JALNOTIA.XmlFileSplitter.Tests
 			Assert.Contains("<fr:program name=\"fundref\">", fixedText);
 			Assert.DoesNotContain("ns0", fixedText);
 			Assert.DoesNotContain("ns1", fixedText);
+			Assert.Contains(">The assertion fund</", fixedText);
 		}
 
 		[Theory]
@@ -137,6 +142,7 @@ namespace JALNOTIA.XmlFileSplitter.Tests
 			File.WriteAllText(Path.Combine(folder, "data", "a.xml"), Books(12));
 			File.WriteAllText(Path.Combine(folder, "data", "sub", "b.xml"), Books(12));
 			File.WriteAllText(Path.Combine(folder, "data", "broken.xml"), "<catalog>\n<book id=\"1\">\n<title>Title\n</book>\n</catalog>\n");
+			File.WriteAllText(Path.Combine(folder, "data", "middle.xml"), Books(12).Replace("<title>Title 1</title>", "<title>Title 1"));
 
 			Run(Built, folder, "xmlfolder=data", "findfilesrecursive=" + recursive, "splittag=book", "blocksize=10", "logfolder=logs");
 
@@ -144,6 +150,7 @@ namespace JALNOTIA.XmlFileSplitter.Tests
 			Assert.Equal(recursive, File.Exists(Path.Combine(folder, "data", "sub", "b.002.xml")));
 			Assert.Equal(recursive, File.Exists(Path.Combine(folder, "data", "sub", "b.xml.split")));
 			Assert.True(File.Exists(Path.Combine(folder, "data", "broken.xml.error")));
+			Assert.True(File.Exists(Path.Combine(folder, "data", "middle.xml.error")));
 			var errors = Directory.GetFiles(Path.Combine(folder, "logs"), "*.error");
 			Assert.Contains("broken.001.xml is not well structured XML.", File.ReadAllText(Assert.Single(errors)));
 			Assert.Single(Directory.GetFiles(Path.Combine(folder, "logs"), "*.log"));

@@ -12,11 +12,11 @@ namespace JALNOTIA.XmlFileSplitter.Tests
 		public void CleanTagsCollapsesOnlyTheNamedTag()
 		{
 			var configuration = new Configuration(new[] { "xmlfile=any.xml", "cleantags=title" });
-			var lines = new List<string> { "<titles>x <b>y</b></titles>", "<title/>", "<title lang=\"en\">A <b>B</b>", "  C</title>" };
+			var lines = new List<string> { "<titles>x <b>y</b></titles>", "<title/>", "<title lang=\"en\">A <b>B</b>", "  C</title>", "<title", " lang=\"en\">D</title>", "<title lang=\"en\"", " id=\"e\">E</title>" };
 
 			var cleaned = DataCleansing.Clean(lines, configuration);
 
-			Assert.Equal(new[] { "<titles>x <b>y</b></titles>", "<title/>", "<title lang=\"en\">A B C</title>" }, cleaned);
+			Assert.Equal(new[] { "<titles>x <b>y</b></titles>", "<title/>", "<title lang=\"en\">A B C</title>", "<title", " lang=\"en\">D</title>", "<title lang=\"en\"", " id=\"e\">E</title>" }, cleaned);
 		}
 
 		[Fact]
