@@ -32,7 +32,7 @@ namespace JALNOTIA.XmlFileSplitter
                 {
                     if (string.IsNullOrEmpty(configuration.SplitTag))
                     {
-                        var errorMessage = SplitFile(configuration.XmlFile, configuration);
+                        var errorMessage = CleanFile(configuration.XmlFile, configuration);
                         if (string.IsNullOrEmpty(errorMessage))
                         {
                             report.AddLogLine(configuration.XmlFile + " processed");
@@ -71,7 +71,7 @@ namespace JALNOTIA.XmlFileSplitter
                     {
                         if (string.IsNullOrEmpty(configuration.SplitTag))
                         {
-                            var errorMessage = SplitFile(spFile, configuration);
+                            var errorMessage = CleanFile(spFile, configuration);
                             if (string.IsNullOrEmpty(errorMessage))
                             {
                                 report.AddLogLine(spFile + " processed");
@@ -130,7 +130,7 @@ namespace JALNOTIA.XmlFileSplitter
         /// Cleans a whole file in place. Returns an empty string on success, otherwise a message;
         /// the file is only replaced after the cleaned text parses as XML.
         /// </summary>
-        private static string SplitFile(string file, Configuration configuration)
+        private static string CleanFile(string file, Configuration configuration)
         {
             var content = File.ReadAllText(file);
             // Set before parsing so the output keeps a declaration whenever the input had one,
