@@ -247,14 +247,14 @@ namespace JALNOTIA.XmlFileSplitter
 
 		/// <summary>
 		/// Rewrites one element, starting at source[i], to use the correct prefix: "jats" for
-		/// abstracts, or the prefix from GetCorrectNamspace. Leaves i on the element's last line.
+		/// abstracts, or the prefix from GetCorrectNamespace. Leaves i on the element's last line.
 		/// </summary>
 		private static List<string> FixNamespace(List<string> source, ref int i)
 		{
 			var result = new List<string>();
 			var inProgram = source[i].ToLower().Contains("<program");
 			var wrongNameSpace = source[i].GetWrongNameSpace();
-			var correctNamespace = source[i].HasAbstractToClean() ? "jats" : source[i].GetCorrectNamspace();
+			var correctNamespace = source[i].HasAbstractToClean() ? "jats" : source[i].GetCorrectNamespace();
 			if (inProgram)
 			{
 				result.Add(source[i].Replace("<program", "<" + correctNamespace + ":program"));

@@ -177,7 +177,7 @@ namespace JALNOTIA.XmlFileSplitter
 			return "";
 		}
 
-		public static string GetCorrectNamspace(this string line)
+		public static string GetCorrectNamespace(this string line)
 		{
 			var tmp = line.ToLower();
 			if (tmp.Contains("www.crossref.org/clinicaltrials.xsd"))

@@ -17,7 +17,7 @@ namespace JALNOTIA.XmlFileSplitter
 		private DateTime _processEnd;
 		private DateTime _previousEnd;
 		private string _logFolder;
-		private const int Consolewidth = 70;
+		private const int ConsoleWidth = 70;
 		private readonly bool _showOutput;
 		private readonly StringBuilder _log;
 		public readonly List<string> Errors;
@@ -144,17 +144,17 @@ namespace JALNOTIA.XmlFileSplitter
 			Console.CursorTop = 5;
 			var version = string.Format("Version: {0}",
 				System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version);
-			Console.WriteLine(new string('=', Consolewidth));
-			Console.WriteLine(Extensions.CenterString("JALNOTIA", Consolewidth));
-			Console.WriteLine(Extensions.CenterString(configuration.ReportTitle, Consolewidth));
-			Console.WriteLine(Extensions.CenterString("Xml file: " + configuration.XmlFile, Consolewidth));
-			Console.WriteLine(Extensions.CenterString("Split tag: " + configuration.SplitTag, Consolewidth));
+			Console.WriteLine(new string('=', ConsoleWidth));
+			Console.WriteLine(Extensions.CenterString("JALNOTIA", ConsoleWidth));
+			Console.WriteLine(Extensions.CenterString(configuration.ReportTitle, ConsoleWidth));
+			Console.WriteLine(Extensions.CenterString("Xml file: " + configuration.XmlFile, ConsoleWidth));
+			Console.WriteLine(Extensions.CenterString("Split tag: " + configuration.SplitTag, ConsoleWidth));
 			Console.WriteLine(
-				Extensions.CenterString(string.Format("Clean tags: {0}", configuration.CleanTags == null ? "" : string.Join(", ", configuration.CleanTags)), Consolewidth));
+				Extensions.CenterString(string.Format("Clean tags: {0}", configuration.CleanTags == null ? "" : string.Join(", ", configuration.CleanTags)), ConsoleWidth));
 			Console.WriteLine(
-				Extensions.CenterString(string.Format("Block size: {0}", configuration.BlockSize), Consolewidth));
-			Console.WriteLine(Extensions.CenterString(version, Consolewidth));
-			Console.WriteLine(new string('=', Consolewidth));
+				Extensions.CenterString(string.Format("Block size: {0}", configuration.BlockSize), ConsoleWidth));
+			Console.WriteLine(Extensions.CenterString(version, ConsoleWidth));
+			Console.WriteLine(new string('=', ConsoleWidth));
 			Console.CursorLeft = 0;
 			Console.CursorTop = Console.CursorTop + 2;
 			Console.WriteLine("Start: {0:d-M-yyyy (H:mm)}", startTime);
@@ -173,9 +173,9 @@ namespace JALNOTIA.XmlFileSplitter
 			Console.WriteLine("Elapsed time: {0}.", ElapsedTime());
 			Console.CursorLeft = 0;
 			Console.CursorTop = Console.CursorTop + 2;
-			Console.WriteLine(new string('=', Consolewidth));
-			Console.WriteLine(Extensions.CenterString("End", Consolewidth));
-			Console.WriteLine(new string('=', Consolewidth));
+			Console.WriteLine(new string('=', ConsoleWidth));
+			Console.WriteLine(Extensions.CenterString("End", ConsoleWidth));
+			Console.WriteLine(new string('=', ConsoleWidth));
 			Console.WriteLine("");
 			Console.WriteLine("Press any key to close this window.");
 		}
