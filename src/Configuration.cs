@@ -96,7 +96,7 @@ namespace JALNOTIA.XmlFileSplitter
 				bool result;
 				// Null means the setting is missing, which CheckParameters rejects when XmlFolder
 				// is used; a value that does not parse counts as false, not as missing.
-				_findFilesRecursive = (bool.TryParse(ConfigurationManager.AppSettings["FindFilesRecursive"], out result)) && result;
+				_findFilesRecursive = bool.TryParse(ConfigurationManager.AppSettings["FindFilesRecursive"], out result) && result;
 			}
 			SplitTag = ConfigurationManager.AppSettings["SplitTag"];
 			if (ConfigurationManager.AppSettings["CleanTags"] != null)

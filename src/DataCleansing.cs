@@ -71,8 +71,7 @@ namespace JALNOTIA.XmlFileSplitter
 			int i = 0;
 			while (i < source.Count)
 			{
-				// A single '&' evaluates both checks, with the same result as '&&'.
-				if (!source[i].HasNamespaceToClean() &
+				if (!source[i].HasNamespaceToClean() &&
 					!source[i].HasAbstractToClean())
 				{
 					result.Add(source[i]);
@@ -282,13 +281,13 @@ namespace JALNOTIA.XmlFileSplitter
 					// prefix; the same word in text or attributes keeps its form. The '/' is
 					// stripped so that "<p>" and "</p>" give the same name once.
 					var matches = Regex.Matches(source[i], @"(?<=<).*?(?=\s|>)");
-					var m2 = source[i];
+					var fixedLine = source[i];
 					foreach (var match in matches.OfType<Match>().Select(m => m.Value.Replace("/", "")).Distinct())
 					{
 						var tag = match.Replace("<", "").Replace(">", "").Replace("/", "");
-						m2 = Regex.Replace(m2, @"(?<=</?)" + Regex.Escape(tag) + @"(?=[\s/>])", correctNamespace + ":" + tag);
+						fixedLine = Regex.Replace(fixedLine, @"(?<=</?)" + Regex.Escape(tag) + @"(?=[\s/>])", correctNamespace + ":" + tag);
 					}
-					result.Add(m2);
+					result.Add(fixedLine);
 				}
 				else
 				{

@@ -179,20 +179,20 @@ namespace JALNOTIA.XmlFileSplitter
 
 		public static string GetCorrectNamespace(this string line)
 		{
-			var tmp = line.ToLower();
-			if (tmp.Contains("www.crossref.org/clinicaltrials.xsd"))
+			var lowerLine = line.ToLower();
+			if (lowerLine.Contains("www.crossref.org/clinicaltrials.xsd"))
 			{
 				return "ct";
 			}
-			if (tmp.Contains("www.crossref.org/relations.xsd"))
+			if (lowerLine.Contains("www.crossref.org/relations.xsd"))
 			{
 				return "rel";
 			}
-			if (tmp.Contains("www.crossref.org/accessindicators.xsd"))
+			if (lowerLine.Contains("www.crossref.org/accessindicators.xsd"))
 			{
 				return "ai";
 			}
-			if (tmp.Contains("www.crossref.org/fundref.xsd"))
+			if (lowerLine.Contains("www.crossref.org/fundref.xsd"))
 			{
 				return "fr";
 			}

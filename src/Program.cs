@@ -46,7 +46,7 @@ namespace JALNOTIA.XmlFileSplitter
                     else
                     {
                         if (SplitFile(configuration.XmlFile, configuration.SplitTag, configuration.BlockSize, configuration,
-                            ref report))
+                            report))
                         {
                             if (configuration.RemoveOriginalFiles)
                             {
@@ -85,7 +85,7 @@ namespace JALNOTIA.XmlFileSplitter
                             // cleaned or split, not both.
                             continue;
                         }
-                        if (SplitFile(spFile, configuration.SplitTag, configuration.BlockSize, configuration, ref report))
+                        if (SplitFile(spFile, configuration.SplitTag, configuration.BlockSize, configuration, report))
                         {
                             if (configuration.RemoveOriginalFiles)
                             {
@@ -151,7 +151,7 @@ namespace JALNOTIA.XmlFileSplitter
                 }
                 // Parsed only as a check: an XmlException here leaves the original file untouched
                 // and is reported as badly structured.
-                var xDocCheck = XDocument.Parse(newContent.ToString());
+                XDocument.Parse(newContent.ToString());
                 if (configuration.RemoveOriginalFiles)
                 {
                     File.Delete(file);
@@ -180,7 +180,7 @@ namespace JALNOTIA.XmlFileSplitter
         /// own line. Returns false when the record tag is not found in the first 100 header lines
         /// or a block fails to parse.
         /// </summary>
-        private static bool SplitFile(string file, string recordTag, int blockSize, Configuration configuration, ref Report report)
+        private static bool SplitFile(string file, string recordTag, int blockSize, Configuration configuration, Report report)
         {
             var recordCount = 0;
             // -1 means still reading the header; the first record line moves it to 0, and SaveFile
@@ -195,8 +195,7 @@ namespace JALNOTIA.XmlFileSplitter
             var footer = new List<string>();
 
             var baseFileName = Path.GetFileNameWithoutExtension(file);
-            var directory = new FileInfo(file);
-            var outDir = directory.DirectoryName;
+            var outDir = new FileInfo(file).DirectoryName;
             var headerCounter = 0;
             // Removes .001, .002, ... from an earlier run, stopping at the first missing number,
             // so old extra parts do not stay behind when fewer blocks are written now.
@@ -372,7 +371,7 @@ namespace JALNOTIA.XmlFileSplitter
                 endContent = line + "\r\n" + endContent;
             }
 
-            var xmlContent = (string.Format("{0}{1}{2}", header, builder, endContent));
+            var xmlContent = string.Format("{0}{1}{2}", header, builder, endContent);
             // sequence arrives zero-based; output names start at .001.
             sequence++;
             var spFileName = GetFileName(outDir, baseFileName, sequence);

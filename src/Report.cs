@@ -143,7 +143,7 @@ namespace JALNOTIA.XmlFileSplitter
 		{
 			Console.CursorTop = 5;
 			var version = string.Format("Version: {0}",
-				System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version);
+				Assembly.GetEntryAssembly()?.GetName().Version);
 			Console.WriteLine(new string('=', ConsoleWidth));
 			Console.WriteLine(Extensions.CenterString("JALNOTIA", ConsoleWidth));
 			Console.WriteLine(Extensions.CenterString(configuration.ReportTitle, ConsoleWidth));
