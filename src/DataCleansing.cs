@@ -353,10 +353,9 @@ namespace JALNOTIA.XmlFileSplitter
 				}
 				else if (line.EndsWith(endTag) && !line.StartsWith(endTag) && !line.StartsWith(startTag))
 				{
-					orderedContent.AddRange(tmpContent);
-					orderedContent.AddRange(tmpEndContent);
-					orderedContent.Add(source[i]);
-					return orderedContent;
+					tmpEndContent.Add(source[i]);
+					tmpEndTagClosed = false;
+					break;
 				}
 				else if (line.StartsWith(startTag) && line.EndsWith(endTag))
 				{
